@@ -1,0 +1,32 @@
+using System;
+using Microsoft.Extensions.Logging;
+
+
+using Platform.Logging;
+using Platform.Logging.DatabaseLogger;
+
+namespace Platform.Logging
+{
+    /// <summary>
+    /// Registers the database provider from the given section; construction errors are logged to
+    /// the simple file log instead of thrown.
+    /// </summary>
+    public static class PlatformDatabaseLoggerExtensions
+    {
+        public static ILoggingBuilder AddPlatformDatabaseLogger(this ILoggingBuilder builder, Microsoft.Extensions.Configuration.IConfigurationSection section)
+        {
+            try
+            {
+                PlatformDatabaseLoggerProvider provider = new PlatformDatabaseLoggerProvider(section);
+                builder.AddProvider(provider);
+            }
+            catch (Exception ex)
+            {
+                // The builder is still returned so chained registrations continue without this
+                // provider.
+                SimpleFileLogger.WriteLine("Failed to add Database Logger: {0}", (object)ex.Message);
+            }
+            return builder;
+        }
+    }
+}
