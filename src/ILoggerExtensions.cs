@@ -251,8 +251,9 @@ namespace Platform.Logging
                 _CancellationTokenSource.Cancel();
                 _OptionsMonitor.Dispose();
                 _OptionsMonitor = null;
-                // Queued entries not yet written are dropped, since no flush happens here.
-                _OutputTask.Wait();
+                // Queued entries not yet written are dropped, since no flush happens here. The loop
+                // ends canceled, which is not rethrown.
+                _OutputTask.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing).GetAwaiter().GetResult();
                 _CancellationTokenSource.Dispose();
                 _MessageQueue.Dispose();
                 _OutputTask.Dispose();
@@ -320,10 +321,10 @@ namespace Platform.Logging
                 {
                     messages.Add(message);
 
-                    // BatchSize counts entries beyond the first, so a batch holds up to BatchSize
-                    // + 1; unset means the whole queue.
+                    // A batch holds up to BatchSize entries, the first included; unset means the
+                    // whole queue.
                     int limit = (ProviderOptions as PlatformBatchLoggerOptions)?.BatchSize ?? LoggingOptions?.BatchSize ?? Int32.MaxValue;
-                    while(limit > 0 && _MessageQueue.TryTake(out message, 0, cancellationToken))
+                    while(limit > 1 && _MessageQueue.TryTake(out message, 0, cancellationToken))
                     {
                         messages.Add(message);
                         limit--;
@@ -354,7 +355,7 @@ namespace Platform.Logging
                 }
 
                 TimeSpan flushPeriod = (ProviderOptions as PlatformBatchLoggerOptions)?.FlushPeriod ?? LoggingOptions?.FlushPeriod ?? TimeSpan.FromSeconds(4);
-                // Throws on cancellation, ending the task canceled, which Dispose's Wait sees.
+                // Throws on cancellation, ending the task canceled; Dispose waits for it.
                 await Task.Delay(flushPeriod, cancellationToken);
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.DependencyInjection;
 
 
 using Platform.Logging;
@@ -18,7 +19,8 @@ namespace Platform.Logging
             try
             {
                 PlatformDatabaseLoggerProvider provider = new PlatformDatabaseLoggerProvider(section);
-                builder.AddProvider(provider);
+                // A factory registration, so that disposing the LoggerFactory disposes the provider.
+                builder.Services.AddSingleton<ILoggerProvider>(services => provider);
             }
             catch (Exception ex)
             {

@@ -1,5 +1,6 @@
 using System;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.DependencyInjection;
 
 
 using Platform.Logging;
@@ -18,7 +19,8 @@ namespace Platform.Logging
             try
             {
                 PlatformInteractiveLoggerProvider provider = new PlatformInteractiveLoggerProvider(section);
-                loggerFactory.AddProvider(provider);
+                // A factory registration, so that disposing the LoggerFactory disposes the provider.
+                loggerFactory.Services.AddSingleton<ILoggerProvider>(services => provider);
             }
             catch (Exception ex)
             {

@@ -17,9 +17,6 @@ namespace Platform.Logging.FileLogger
 	{
 		public PlatformFileLoggerProvider(IConfigurationSection configuration) : base(configuration)
 		{
-			// Captured once so a path is still available when neither provider nor logging options
-			// set one.
-			_Current = Directory.GetCurrentDirectory();
 		}
 
 		protected override string SectionName
@@ -229,7 +226,9 @@ namespace Platform.Logging.FileLogger
 			return Task.CompletedTask;
 		}
 
-		private string _Current;
+		// Captured once, before the base constructor reads the options, so a path is still
+		// available when neither provider nor logging options set one.
+		private string _Current = Directory.GetCurrentDirectory();
 		private string _Path;
 		private string _Name;
 	}
