@@ -65,7 +65,7 @@ namespace Platform.Logging.Tests
             return LoggerFactory.Create(builder => add(builder.SetMinimumLevel(LogLevel.Trace), configuration.GetSection("Logging")));
         }
 
-        private static void LogAndFlush(IConfigurationRoot configuration, Action<ILoggingBuilder, IConfigurationSection> add, Action<ILogger> log)
+        internal static void LogAndFlush(IConfigurationRoot configuration, Action<ILoggingBuilder, IConfigurationSection> add, Action<ILogger> log)
         {
             using (var factory = Factory(configuration, add))
             {
