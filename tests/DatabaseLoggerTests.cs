@@ -92,17 +92,8 @@ namespace Platform.Logging.Tests
         [Fact]
         public void AnUnreachableServerIsReportedAndLoggingGoesOn()
         {
-            TdsServer server = null;
-            LoggingTests.LogAndFlush(Configuration(), DatabaseLogger, logger =>
-            {
-                logger.LogInformation("lost");
-                logger.Flush();
-                Assert.Contains("Database Logger Failed to write messages", File.ReadAllText(Path.Combine(_Folder, "LoggingErrors.log")));
-
-                server = new TdsServer(_Port, Database);
-                logger.LogInformation("stored");
-            });
-            server.Dispose();
+            LoggingTests.LogBeforeAndAfterTheServerStarts(Configuration(), DatabaseLogger,
+                "Database Logger Failed to write messages", () => new TdsServer(_Port, Database));
 
             Assert.Equal(new[] { "stored" }, Rows("Message"));
         }

@@ -59,19 +59,10 @@ namespace Platform.Logging.Tests
         {
             int port = FreePort();
             string received = Path.Combine(_Folder, "received.log");
-            HttpCollector collector = null;
-            LoggingTests.LogAndFlush(LoggingTests.Configuration(_Folder, "Http:Url", $"http://127.0.0.1:{port}/"), HttpLogger, logger =>
-            {
-                logger.LogInformation("lost");
-                logger.Flush();
-                Assert.Contains("Http Logger Failed to write messages", File.ReadAllText(Path.Combine(_Folder, "LoggingErrors.log")));
+            LoggingTests.LogBeforeAndAfterTheServerStarts(LoggingTests.Configuration(_Folder, "Http:Url", $"http://127.0.0.1:{port}/"), HttpLogger,
+                "Http Logger Failed to write messages", () => new HttpCollector(port, received));
 
-                collector = new HttpCollector(port, received);
-                logger.LogInformation("delivered");
-            });
-            collector.Dispose();
-
-            Assert.Equal("delivered", (string)JObject.Parse(File.ReadAllLines(received).Single())["Message"]);
+            Assert.Equal("stored", (string)JObject.Parse(File.ReadAllLines(received).Single())["Message"]);
         }
     }
 }

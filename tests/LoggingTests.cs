@@ -75,6 +75,25 @@ namespace Platform.Logging.Tests
             }
         }
 
+        /// <summary>
+        /// Logs an entry while the provider's server is missing, finds the provider's line in the
+        /// error log, then starts the server and logs "stored".
+        /// </summary>
+        internal static void LogBeforeAndAfterTheServerStarts(IConfigurationRoot configuration, Action<ILoggingBuilder, IConfigurationSection> add, string error, Func<IDisposable> startServer)
+        {
+            IDisposable server = null;
+            LogAndFlush(configuration, add, logger =>
+            {
+                logger.LogInformation("lost");
+                logger.Flush();
+                Assert.Contains(error, File.ReadAllText(Path.Combine(configuration["Logging:Path"], "LoggingErrors.log")));
+
+                server = startServer();
+                logger.LogInformation("stored");
+            });
+            server.Dispose();
+        }
+
         private void InFolder(Action action)
         {
             string current = Directory.GetCurrentDirectory();
@@ -86,6 +105,18 @@ namespace Platform.Logging.Tests
             finally
             {
                 Directory.SetCurrentDirectory(current);
+            }
+        }
+
+        private static Exception Thrown()
+        {
+            try
+            {
+                throw new Exception("boom");
+            }
+            catch (Exception exception)
+            {
+                return exception;
             }
         }
 
@@ -102,7 +133,7 @@ namespace Platform.Logging.Tests
                 var writer = new StringWriter();
                 Console.SetOut(writer);
                 LogAndFlush(Configuration(_Folder, settings), (builder, section) => builder.AddPlatformConsoleLogger(section),
-                    logger => logger.LogWarning(new EventId(7, "Ev"), new Exception("boom"), "first\nsecond"));
+                    logger => logger.LogWarning(new EventId(7, "Ev"), Thrown(), "first\nsecond"));
                 return writer.ToString();
             }
             var original = Console.Out;
@@ -112,7 +143,8 @@ namespace Platform.Logging.Tests
                 Assert.Matches(@"^warn: \d\d:\d\d:\d\d\.\d{5} first$", lines[0]);
                 Assert.Equal("      00007 [Ev] Cat", lines[1]);
                 Assert.Equal("      System.Exception: boom", lines[2]);
-                Assert.Equal(2, Run("Console:ShowCategoryInformation", "false").Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries).Length);
+                Assert.StartsWith("         at ", lines[3]);
+                Assert.DoesNotContain("[Ev] Cat", Run("Console:ShowCategoryInformation", "false"));
             }
             finally
             {
@@ -124,11 +156,12 @@ namespace Platform.Logging.Tests
         public void FileAppendsHeaderAndIndentedLinesInTheStartupFolderWhenNoPathIsSet()
         {
             InFolder(() => LogAndFlush(Configuration(null), FileLogger,
-                logger => logger.LogError(new EventId(3, "Ev"), new Exception("boom"), "one\r\ntwo")));
+                logger => logger.LogError(new EventId(3, "Ev"), Thrown(), "one\r\ntwo")));
 
             var lines = File.ReadAllLines(Today());
             Assert.Matches(@"^fail \d\d:\d\d:\d\d\.\d{5} Cat 3 Ev$", lines[0]);
-            Assert.Equal(new[] { "     one", "     two", "     System.Exception: boom" }, lines.Skip(1));
+            Assert.Equal(new[] { "     one", "     two", "     System.Exception: boom" }, lines.Skip(1).Take(3));
+            Assert.StartsWith("        at ", lines[4]);
         }
 
         [Fact]

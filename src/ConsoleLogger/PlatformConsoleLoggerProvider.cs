@@ -53,7 +53,7 @@ namespace Platform.Logging.ConsoleLogger
 				if (message.Exception != null)
 				{
 					// Exception lines are indented six spaces to align under the message text.
-					WriteLine("      " + message.Exception.ToString().Replace("\r\n", "\r\n      "), GrayedConsoleColors);
+					WriteLine("      " + message.Exception.ToString().Replace(Environment.NewLine, Environment.NewLine + "      "), GrayedConsoleColors);
 				}
 			}
 

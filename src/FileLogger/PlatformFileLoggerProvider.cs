@@ -180,7 +180,7 @@ namespace Platform.Logging.FileLogger
 					messageText.AppendLine(string.Format("     {0}", text));
 					if (message.Exception != null)
 					{
-						exceptionMessage = message.Exception.ToString().Replace("\r\n", "\r\n     ");
+						exceptionMessage = message.Exception.ToString().Replace(Environment.NewLine, "\r\n     ");
 						messageText.AppendLine(string.Format("     {0}", exceptionMessage));
 					}
 				}
