@@ -247,13 +247,16 @@ namespace Platform.Logging
             if (disposing)
             {
                 ILoggerExtensions.FlushRequested -= ILoggerExtensions_FlushRequested;
+                // No entry is queued from here on, so the flush below ends.
+                _MessageQueue.CompleteAdding();
                 // Cancelling first stops the output loop so the Wait below can return.
                 _CancellationTokenSource.Cancel();
                 _OptionsMonitor.Dispose();
                 _OptionsMonitor = null;
-                // Queued entries not yet written are dropped, since no flush happens here. The loop
+                // Queued entries not yet written are written once the loop has ended. The loop
                 // ends canceled, which is not rethrown.
                 _OutputTask.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing).GetAwaiter().GetResult();
+                FlushMessagesAsync().GetAwaiter().GetResult();
                 _CancellationTokenSource.Dispose();
                 _MessageQueue.Dispose();
                 _OutputTask.Dispose();

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -45,6 +46,8 @@ namespace Platform.Logging.Tests
                     logger.LogError(new Exception("boom"), "first");
                     logger.LogWarning(new EventId(5, "Ev"), "second");
                 });
+                // The batch's connection is closed once it is posted.
+                Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), connection => connection.RemoteEndPoint.Port == port && connection.State == TcpState.Established);
             }
 
             var entries = File.ReadAllLines(received).Select(JObject.Parse).ToArray();

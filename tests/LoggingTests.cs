@@ -195,6 +195,9 @@ namespace Platform.Logging.Tests
             var second = new PlatformInteractiveLoggerSubscription();
             int secondCount = 0;
             second.Raised += (sender, args) => secondCount += args.Messages.Length;
+            // The two subscriptions' handlers interleave in the shared list.
+            _Subscription.Raised += (sender, args) => { };
+            second.Raised += (sender, args) => secondCount += args.Messages.Length;
 
             LogAndFlush(Configuration(_Folder), Interactive, logger =>
             {
@@ -205,7 +208,7 @@ namespace Platform.Logging.Tests
             });
 
             Assert.Equal(new[] { "a", "b" }, _Batches.SelectMany(batch => batch).Select(message => message.Message));
-            Assert.Equal(1, secondCount);
+            Assert.Equal(2, secondCount);
         }
 
         [Fact]

@@ -65,8 +65,8 @@ namespace Platform.Logging.DatabaseLogger
 				{
 					_ServerName = ProviderOptions.ServerName;
 				}
-				// Dropped so the next write opens a connection with the new settings; the old one
-				// is not closed here.
+				// Closed and dropped so the next write opens a connection with the new settings.
+				_SqlConnection?.Dispose();
 				_SqlConnection = null;
 			}
 			catch (Exception e)

@@ -66,10 +66,11 @@ namespace Platform.Logging.HttpLogger
                     Message = message.Message
                 }).ToList());
 
-                // A new client per batch.
-                var httpClient = new HttpClient();
+                // A new client per batch, disposed with its response so its connection closes.
+                using var httpClient = new HttpClient();
 
-                (await httpClient.PostAsync(_Url, new StringContent(messagesAsLogEvent, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                using var response = await httpClient.PostAsync(_Url, new StringContent(messagesAsLogEvent, Encoding.UTF8, "application/json"));
+                response.EnsureSuccessStatusCode();
             }
             catch (Exception ex)
             {

@@ -22,7 +22,11 @@ namespace Platform.Logging.InteractiveLogger
                 if (disposing)
                 {
                     // Clean up when this instance is being disposed (no need to check for finalize)
-                    _GlobalEvents -= _InstanceEvents;
+                    // One handler at a time, as they need not stand together in the global list.
+                    foreach (PlatformInteractiveLoggerEventHandler handler in _InstanceEvents?.GetInvocationList() ?? [])
+                    {
+                        _GlobalEvents -= handler;
+                    }
                 }
 
                 disposedValue = true;
