@@ -326,7 +326,7 @@ namespace Platform.Logging
 
                     // A batch holds up to BatchSize entries, the first included; unset means the
                     // whole queue.
-                    int limit = (ProviderOptions as PlatformBatchLoggerOptions)?.BatchSize ?? LoggingOptions?.BatchSize ?? Int32.MaxValue;
+                    int limit = ProviderOptions?.BatchSize ?? LoggingOptions?.BatchSize ?? Int32.MaxValue;
                     while(limit > 1 && _MessageQueue.TryTake(out message, 0, cancellationToken))
                     {
                         messages.Add(message);
@@ -357,7 +357,7 @@ namespace Platform.Logging
                     await CleanupLoggingAsync(RetentionInDays);
                 }
 
-                TimeSpan flushPeriod = (ProviderOptions as PlatformBatchLoggerOptions)?.FlushPeriod ?? LoggingOptions?.FlushPeriod ?? TimeSpan.FromSeconds(4);
+                TimeSpan flushPeriod = ProviderOptions?.FlushPeriod ?? LoggingOptions?.FlushPeriod ?? TimeSpan.FromSeconds(4);
                 // Throws on cancellation, ending the task canceled; Dispose waits for it.
                 await Task.Delay(flushPeriod, cancellationToken);
             }
@@ -399,7 +399,7 @@ namespace Platform.Logging
         private void ILoggerExtensions_FlushRequested(object sender, PlatformBatchLoggerFlushEventArgs args)
         {
             // flush with two more seconds to spare
-            TimeSpan flushPeriod = (ProviderOptions as PlatformBatchLoggerOptions)?.FlushPeriod ?? LoggingOptions?.FlushPeriod ?? TimeSpan.FromSeconds(4);
+            TimeSpan flushPeriod = ProviderOptions?.FlushPeriod ?? LoggingOptions?.FlushPeriod ?? TimeSpan.FromSeconds(4);
             // Flush does not drain the queue; it waits one flush period plus 2 s. Default 4 s
             // gives a 6 s wait.
             args.FlushTasks.Add(Task.Delay(flushPeriod + TimeSpan.FromSeconds(2), args.CancellationToken));

@@ -26,7 +26,7 @@ namespace Platform.Logging
             {
                 // Swallowing keeps application startup going when this one provider cannot be
                 // built.
-                SimpleFileLogger.WriteLine("Failed to add Platform Console Logger: {0}", (object)ex.Message);
+                SimpleFileLogger.WriteLine("Failed to add Platform Console Logger: {0}", ex.Message);
             }
             return builder;
         }

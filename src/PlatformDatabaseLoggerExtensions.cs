@@ -26,7 +26,7 @@ namespace Platform.Logging
             {
                 // The builder is still returned so chained registrations continue without this
                 // provider.
-                SimpleFileLogger.WriteLine("Failed to add Database Logger: {0}", (object)ex.Message);
+                SimpleFileLogger.WriteLine("Failed to add Database Logger: {0}", ex.Message);
             }
             return builder;
         }

@@ -25,7 +25,7 @@ namespace Platform.Logging
             catch (Exception ex)
             {
                 // Startup continues without file logging rather than failing on bad configuration.
-                SimpleFileLogger.WriteLine("Failed to add Platform File Logger: {0}", (object)ex.Message);
+                SimpleFileLogger.WriteLine("Failed to add Platform File Logger: {0}", ex.Message);
             }
             return loggerFactory;
         }

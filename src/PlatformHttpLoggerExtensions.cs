@@ -25,7 +25,7 @@ namespace Platform.Logging
             catch (Exception ex)
             {
                 // Returning the builder anyway lets the remaining providers still register.
-                SimpleFileLogger.WriteLine("Failed to add Platform Http Logger: {0}", (object)ex.Message);
+                SimpleFileLogger.WriteLine("Failed to add Platform Http Logger: {0}", ex.Message);
             }
             return loggerFactory;
         }

@@ -26,7 +26,7 @@ namespace Platform.Logging
             {
                 // Startup carries on without in-process subscribers if this provider cannot be
                 // built.
-                SimpleFileLogger.WriteLine("Failed to add Platform Interactive Logger: {0}", (object)ex.Message);
+                SimpleFileLogger.WriteLine("Failed to add Platform Interactive Logger: {0}", ex.Message);
             }
             return loggerFactory;
         }
