@@ -286,8 +286,7 @@ namespace Platform.Logging
         {
             // The implementation is created even when the category already exists; GetOrAdd keeps
             // the first instance.
-            ILogger logger = _Loggers.GetOrAdd(categoryName, CreateLoggerImplementation(categoryName));
-            return logger;
+            return _Loggers.GetOrAdd(categoryName, CreateLoggerImplementation(categoryName));
         }
 
         internal abstract PlatformBatchLogger<TLoggerOptions> CreateLoggerImplementation(string categoryName);
