@@ -349,11 +349,11 @@ namespace Platform.Logging
 
                 // Cleanup runs at most once per calendar day; zero or negative retention disables
                 // it. Default 90 days.
-                var RetentionInDays = ProviderOptions.RetentionInDays ?? LoggingOptions.RetentionInDays ?? 90;
-                if (RetentionInDays > 0 && LastCleanup.Date != DateTime.Now.Date)
+                var retentionInDays = ProviderOptions.RetentionInDays ?? LoggingOptions.RetentionInDays ?? 90;
+                if (retentionInDays > 0 && LastCleanup.Date != DateTime.Now.Date)
                 {
                     LastCleanup = DateTime.Now;
-                    await CleanupLoggingAsync(RetentionInDays);
+                    await CleanupLoggingAsync(retentionInDays);
                 }
 
                 TimeSpan flushPeriod = ProviderOptions?.FlushPeriod ?? LoggingOptions?.FlushPeriod ?? TimeSpan.FromSeconds(4);
