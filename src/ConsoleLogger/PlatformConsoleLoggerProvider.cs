@@ -38,17 +38,17 @@ namespace Platform.Logging.ConsoleLogger
 
                 // Only the first line of a multi-line message is shown; -1 means it has no break
                 // or is null.
-                int mlength = message.Message?.IndexOfAny(new char[] { '\r', '\n' }) ?? -1; 
+                int firstLineLength = message.Message?.IndexOfAny(new char[] { '\r', '\n' }) ?? -1; 
 				string logLevelString = GetLogLevelString(message.LogLevel);
 				ConsoleColors logLevelColors = GetLogLevelConsoleColors(message.LogLevel);
 
-				string message1 = string.Format(": {0:HH:mm:ss.fffff} {1}", message.Timestamp, (mlength == -1 ? message.Message : message.Message.Substring(0, mlength)));
-				string message2 = string.Format("      {0:00000} [{1}] {2}", message.EventId.Id, message.EventId.Name, message.Category);
+				string messageLine = string.Format(": {0:HH:mm:ss.fffff} {1}", message.Timestamp, (firstLineLength == -1 ? message.Message : message.Message.Substring(0, firstLineLength)));
+				string categoryLine = string.Format("      {0:00000} [{1}] {2}", message.EventId.Id, message.EventId.Name, message.Category);
 				Write(logLevelString, logLevelColors);
-				WriteLine(message1);
+				WriteLine(messageLine);
 				if (showcategory)
 				{
-					WriteLine(message2, GrayedConsoleColors);
+					WriteLine(categoryLine, GrayedConsoleColors);
 				}
 				if (message.Exception != null)
 				{
